@@ -23,6 +23,7 @@ namespace DataTransfer.Tests
         private static readonly string ProtocolDir = ConfigurationManager.AppSettings["ProtocolDir"];
         private static readonly string InstConfigPath = ConfigurationManager.AppSettings["SapiDir"] + "/InstConfig.ini";
         private static readonly string NewSurvey = Path.Combine(Root, "stubs", "instrument", "New_Survey.sts");
+        private static readonly string[] CalibrationBoxes = { "textbox_CalibrationID", "textbox_lmtimeshift", "textbox_lmdatafactor", "textbox_hmtimeshift", "textbox_hmdatafactor" };
 
         private readonly Timer _timer = new Timer { Interval = 50 };
         private readonly Queue<DialogResult> _answers = new Queue<DialogResult>();
@@ -323,15 +324,13 @@ namespace DataTransfer.Tests
 
         private void SetCalibrationFields(params string[] values)
         {
-            string[] names = { "textbox_CalibrationID", "textbox_lmtimeshift", "textbox_lmdatafactor", "textbox_hmtimeshift", "textbox_hmdatafactor" };
-            for (int i = 0; i < names.Length; i++)
+            for (int i = 0; i < CalibrationBoxes.Length; i++)
             {
-                Find<TextBox>(names[i]).Text = values[i];
+                Find<TextBox>(CalibrationBoxes[i]).Text = values[i];
             }
         }
 
-        private string[] CalibrationFields() =>
-            new[] { "textbox_CalibrationID", "textbox_lmtimeshift", "textbox_lmdatafactor", "textbox_hmtimeshift", "textbox_hmdatafactor" }.Select(n => Find<TextBox>(n).Text).ToArray();
+        private string[] CalibrationFields() => CalibrationBoxes.Select(n => Find<TextBox>(n).Text).ToArray();
 
         private T Find<T>(string name) where T : Control => (T)_form.Controls.Find(name, true).Single();
 
