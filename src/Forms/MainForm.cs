@@ -27,8 +27,10 @@ namespace DataTransfer.Forms
             var settings = ConfigurationManager.AppSettings;
             string host = settings["InstrumentHost"];
             int port = int.Parse(settings["InstrumentPort"]);
-            using (var sshClient = new SshClient(host, port, settings["InstrumentUser"], settings["InstrumentPassword"]))
-            using (var sftpClient = new SftpClient(host, port, settings["InstrumentUser"], settings["InstrumentPassword"]))
+            string user = settings["InstrumentUser"];
+            string password = settings["InstrumentPassword"];
+            using (var sshClient = new SshClient(host, port, user, password))
+            using (var sftpClient = new SftpClient(host, port, user, password))
             {
                 try
                 {
