@@ -223,8 +223,7 @@ namespace DataTransfer.Forms
                         _sftpClient.DownloadFile(instConfigPath, stream);
                         configContent = Encoding.UTF8.GetString(stream.ToArray());
                     }
-                    // On a parse error ParseInstConfig shows a message and returns the blocks read
-                    // so far. On a download error the previous calibrations stay.
+                    // On a parse or download error the previous calibrations stay.
                     calibrations = ParseInstConfig(configContent, out _);
 
                 }
@@ -536,7 +535,9 @@ namespace DataTransfer.Forms
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"Error parsing InstConfig.ini: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                // The callers show the error. A partial list would let Set_calibration_Click write
+                // defaults over the blocks after the bad line.
+                throw new FormatException($"Error parsing InstConfig.ini: {ex.Message}", ex);
             }
 
             return calibrations;

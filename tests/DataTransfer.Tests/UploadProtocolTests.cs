@@ -226,7 +226,7 @@ namespace DataTransfer.Tests
         }
 
         [Fact]
-        public void SetCalibration_EmptyOrNonNumericIdUploadsNothing()
+        public void SetCalibration_EmptyOrNonNumericIdOrAValueInInstConfigThatDoesNotParseUploadsNothing()
         {
             Open();
             string before = File.ReadAllText(InstConfigPath);
@@ -237,6 +237,14 @@ namespace DataTransfer.Tests
             }
             Assert.Equal(new[] { "Error", "Error" }, _shown);
             Assert.Equal(before, File.ReadAllText(InstConfigPath));
+
+            // An empty value in block 1, with block 3 after it.
+            string malformed = before.Replace("LM_DataFactor=1.050", "LM_DataFactor=");
+            File.WriteAllText(InstConfigPath, malformed);
+            SetCalibrationFields("5", "0.0", "1.0", "0.0", "1.0");
+            Click(_form, "Set_calibration");
+            Assert.Equal(new[] { "Error", "Error", "Error" }, _shown);
+            Assert.Equal(malformed, File.ReadAllText(InstConfigPath));
         }
 
         [Fact]
