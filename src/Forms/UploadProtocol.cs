@@ -134,14 +134,23 @@ namespace DataTransfer.Forms
 
             if (result == DialogResult.Yes)
             {
-                foreach (var protocol in selectedProtocolsToRemove)
+                try
                 {
-                    string remoteFilePath = _protocolDir + "/" + protocol;
-                    // Each deletion runs before its list entry is removed. If a DeleteFile call
-                    // throws, files already deleted stay gone, and the exception is not caught in
-                    // this handler.
-                    _sftpClient.DeleteFile(remoteFilePath);
-                    Protocols_list_available.RemoveAll(p => p.FileName == protocol);
+                    foreach (var protocol in selectedProtocolsToRemove)
+                    {
+                        string remoteFilePath = _protocolDir + "/" + protocol;
+                        // Each deletion runs before its list entry is removed. If a DeleteFile call
+                        // throws, files already deleted stay gone, and the list box is rebuilt from
+                        // the lists, which still hold every protocol that was not removed.
+                        _sftpClient.DeleteFile(remoteFilePath);
+                        Protocols_list_available.RemoveAll(p => p.FileName == protocol);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    DisplayProtocolsInCheckedListBox();
+                    MessageBox.Show("Failed to remove the protocols: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
                 }
 
                 foreach (var protocol in newProtocolsToRemove)

@@ -270,7 +270,7 @@ namespace DataTransfer.Tests
         }
 
         [Fact]
-        public void Remove_WithNothingSelectedChangesNothing()
+        public void Remove_WithNothingSelectedChangesNothingAndAFailedDeleteKeepsWhatIsLeftListed()
         {
             Open();
             Click(_form, "bt_refresh");
@@ -279,6 +279,15 @@ namespace DataTransfer.Tests
             Assert.Equal(new[] { "Error" }, _shown);
             Assert.Equal(2, Directory.GetFiles(ProtocolDir).Length);
             Assert.Equal(2, Find<ListBox>("listBox_protocol").Items.Count);
+
+            // Survey_B.sts goes from the instrument before the program deletes it.
+            Select("Survey_A.sts");
+            Find<ListBox>("listBox_protocol").SelectedItems.Add("Survey_B.sts");
+            File.Delete(ProtocolDir + "/Survey_B.sts");
+            _answers.Enqueue(DialogResult.Yes);
+            Click(_form, "bt_remove");
+            Assert.Equal(new[] { "Error", "Confirm Protocol Removal", "Error" }, _shown);
+            Assert.Equal(new[] { "Survey_B.sts" }, Find<ListBox>("listBox_protocol").Items.Cast<string>());
         }
 
         // Connects as MainForm does from the settings, and loads the window.
