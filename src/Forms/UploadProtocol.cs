@@ -440,15 +440,19 @@ namespace DataTransfer.Forms
                     {
                         foreach (var protocol in protocolsToUpload)
                         {
-                            // Local files that have vanished since they were added are skipped
-                            // without notice, yet the success message still appears.
+                            // A local file that has vanished since it was added stops the upload
+                            // with an error; the files before it stay uploaded.
                             if (System.IO.File.Exists(protocol.FilePath))
                             {
-                                using (var fileStream = new System.IO.FileStream(protocol.FilePath, System.IO.FileMode.Open))
+                                using (var fileStream = new System.IO.FileStream(protocol.FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                                 {
                                     string remoteFilePath = _protocolDir + "/" + protocol.FileName;
                                     _sftpClient.UploadFile(fileStream, remoteFilePath, true); // Upload the file
                                 }
+                            }
+                            else
+                            {
+                                throw new FileNotFoundException("Could not find " + protocol.FilePath, protocol.FilePath);
                             }
                         }
                         MessageBox.Show("All selected new protocols have been uploaded successfully. Please verify using Android/iOS App that protocols are listed", "Upload Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
