@@ -70,7 +70,7 @@ namespace DataTransfer.Forms
                     // Fetch the CalibrationID from the selected file
                     string calibrationID = GetCalibrationID(selectedFilePath);
 
-                    // Create a new Protocol object and add it to the list and check box
+                    // Create a new Protocol object and add it to its list and the list box
 
                     Protocol newProtocol = new Protocol(fileName, calibrationID, selectedFilePath);
                     // Adding the same name twice puts duplicates in both lists, and later lookups
@@ -148,7 +148,7 @@ namespace DataTransfer.Forms
                 }
                 catch (Exception ex)
                 {
-                    DisplayProtocolsInCheckedListBox();
+                    DisplayProtocolsInListBox();
                     MessageBox.Show("Failed to remove the protocols: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
@@ -651,7 +651,7 @@ namespace DataTransfer.Forms
                             // Fetch the CalibrationID from the remote file
                             string calibrationID = FetchCalibrationIDFromRemoteFile(file.FullName);
 
-                            // Create a new Protocol object and add it to the list and check box
+                            // Create a new Protocol object and add it to its list and the list box
                             Protocols_list_available.Add(new Protocol(fileName, calibrationID));
                             listBox_protocol.Items.Add(fileName);
                         }
@@ -676,20 +676,20 @@ namespace DataTransfer.Forms
             readconfig();
 
             // Display list of protocol
-            DisplayProtocolsInCheckedListBox();
+            DisplayProtocolsInListBox();
         }
 
-        private void DisplayProtocolsInCheckedListBox()
+        private void DisplayProtocolsInListBox()
         {
             listBox_protocol.Items.Clear();
 
-            // Add all available protocols to the checked list box
+            // Add all available protocols to the list box
             foreach (var protocol in Protocols_list_available)
             {
                 listBox_protocol.Items.Add(protocol.FileName);
             }
 
-            // Add all new protocols to the checked list box
+            // Add all new protocols to the list box
             foreach (var protocol in Protocols_list_new)
             {
                 listBox_protocol.Items.Add(protocol.FileName);
