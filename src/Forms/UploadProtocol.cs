@@ -244,11 +244,11 @@ namespace DataTransfer.Forms
 
         }
 
-        private string FetchRemoteFileContent(SftpClient _sftpclient, string filePath)
+        private string FetchRemoteFileContent(SftpClient sftpClient, string filePath)
         {
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                _sftpclient.DownloadFile(filePath, memoryStream); // Download the file from the instrument
+                sftpClient.DownloadFile(filePath, memoryStream); // Download the file from the instrument
                 // The stream is at its end after the download and must be rewound before it is
                 // read.
                 memoryStream.Position = 0; // Reset the stream position before reading
