@@ -1050,7 +1050,7 @@ namespace DataTransfer.Forms
         private System.Windows.Forms.Button bt_remove;
         private System.Windows.Forms.ListBox listBox_protocol;
 
-        // Adding a Protocol class to store the fetched details
+        // Stores the fetched details of a protocol
         public class Protocol
         {
             public string FileName { get; set; }
